@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using EasySockets;
 using Utils;
 using Newtonsoft.Json;
@@ -16,8 +17,13 @@ namespace Delayer
         public void initProcessVariables()
         {
             //Variables clean up  for day end base process
+            // Held messages are kept, so those received before midnight are still sent; only the
+            // list's spare room is released.
             messageCount = 0;
-            DelayArray.Clear();
+            lock (DelayArray)
+            {
+                DelayArray.TrimExcess();
+            }
         }
         //Process variables for delayer process
         public DateTime Chronos;
@@ -74,11 +80,10 @@ namespace Delayer
                         }
                         var SUniqueKeywoTime = string.Join(".", SUniqueKeyArr.ToArray());
 
-                        // This is a substring test against the whole comma-separated string, not a
-                        // match per entry. With prefixes "TickReloj,DescartadoBIVA,PP", the prefix
-                        // "P" or "Tick" is also dropped. With an empty unique-key blacklist,
-                        // nothing is dropped on the key test.
-                        if (!blacklistPrefix.Contains(SPrefix) && !blacklistUniqueKey.Contains(SUniqueKeywoTime))
+                        // Each blacklist is a comma-separated list, matched per whole entry. With
+                        // prefixes "TickReloj,DescartadoBIVA,PP", the prefix "PP" is dropped but "P"
+                        // or "Tick" is not.
+                        if (!blacklistPrefix.Split(',').Contains(SPrefix) && !blacklistUniqueKey.Split(',').Contains(SUniqueKeywoTime))
                         {
                             clientDt = DateTime.Now;
                             lastSavedDateTime = clientDt;

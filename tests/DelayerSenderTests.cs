@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using Xunit;
 
 namespace Delayer.Tests
@@ -23,6 +25,17 @@ namespace Delayer.Tests
             delayer.ReceiveData("{\"UniqueKey\":\"PP.B.C.10:00\"}", null);
             delayer.ReceiveData("{\"UniqueKey\":\"K.B.C.10:00\"}", null);
             Assert.Empty(delayer.DelayArray);
+        }
+
+        [Fact]
+        public void DayChangeKeepsHeldMessages()
+        {
+            var delayer = new DelayerSender("false", "", "", "20");
+            delayer.ReceiveData("{\"UniqueKey\":\"K.1\"}", null);
+            // As if the process had started the day before.
+            typeof(DelayerSender).GetField("startOfDayDateTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddDays(-1));
+            delayer.ReceiveData("{\"UniqueKey\":\"K.2\"}", null);
+            Assert.Equal(2, delayer.DelayArray.Count);
         }
 
         [Fact]
